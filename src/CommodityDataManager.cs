@@ -62,8 +62,8 @@ public sealed class CommodityDataManager :
 		_notificationSupport.InitializationStateNotification += (s, e) => InitializationStateNotification.SafeInvoke(s, e);
 
 		// The base state is checked once after subscribing, so a transition that happens before
-		// the subscription still triggers registration; if both fire, OnBaseInitialized can run
-		// twice.
+		// the subscription still triggers registration; if both fire, OnBaseInitialized lets only
+		// the first through.
 		Task.Run(async () =>
 		{
 			base.InitializationStateNotification += (s, e) => OnBaseInitialized(e.CurrentState);
@@ -121,7 +121,9 @@ public sealed class CommodityDataManager :
 		if (state != InitializationState.Initialized)
 			return;
 
-		_baseInitialized = (state == InitializationState.Initialized);
+		// Only the first caller registers and signals.
+		if (Interlocked.Exchange(ref _baseInitialized, true))
+			return;
 
 		// A) Register the well known applications and the SubAgent
 		try
